@@ -332,7 +332,7 @@ namespace WiresNotificationOverhaul
             {
                 resolvedText = CompactLocalization.IsEnglish ? "Repaired" : localizedText;
             }
-            else if (kind == CompactFormat.Kind.Plain)
+            else if (kind == CompactFormat.Kind.Other)
             {
                 StatusMessageFormatter.TryResolve(text, localizedText, out resolvedText, out resolvedIcon);
                 // When the caller gave no icon and the status resolves to "Dry", the resolved icon

@@ -1,11 +1,7 @@
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using ItemDrop = global::ItemDrop;
-using MessageHud = global::MessageHud;
 using Humanoid = global::Humanoid;
-using Player = global::Player;
-using InventoryGui = global::InventoryGui;
 using UnityEngine;
 
 namespace WiresNotificationOverhaul
