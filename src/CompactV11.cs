@@ -132,7 +132,7 @@ namespace WiresNotificationOverhaul
                 // The companion rule leaves this ending when no level was given, e.g. "Your pet
                 // Wolf leveled up" gives "Wolf level " and then "Wolf".
                 if (compact.EndsWith("level ", System.StringComparison.Ordinal))
-                    compact = compact.Substring(0, compact.Length - 6);
+                    compact = compact.Substring(0, compact.Length - 6).TrimEnd();
                 // Example: "Nothing to stack" maps to itself, so the method returns false.
                 return !string.Equals(compact, trimmed, System.StringComparison.Ordinal);
             }
