@@ -90,7 +90,6 @@ public sealed class Host
             .GetComponent<InventoryElement>().HighlightOriginalColor = new Color(0.2f, 0.5f, 0.9f, 1f);
 
         DamageText = new GameObject("DamageText").AddComponent<DamageText>();
-        new GameObject("Game").AddComponent<Game>();
         ObjectDB = new GameObject("ObjectDB").AddComponent<ObjectDB>();
 
         var cold = new SE_Stats { name = "Cold", m_name = "$se_cold_name", m_icon = Icon("Cold"), m_startMessage = "$se_cold_start", m_stopMessage = "$se_cold_stop" };

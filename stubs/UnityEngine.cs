@@ -360,20 +360,12 @@ namespace UnityEngine
         UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight
     }
 
+    // The layout groups' padding; nothing is laid out, so the sides are not kept.
     public sealed class RectOffset
     {
         public RectOffset(int left, int right, int top, int bottom)
         {
-            this.left = left;
-            this.right = right;
-            this.top = top;
-            this.bottom = bottom;
         }
-
-        public int left { get; }
-        public int right { get; }
-        public int top { get; }
-        public int bottom { get; }
     }
 
     public struct Color
