@@ -875,7 +875,8 @@ namespace WiresNotificationOverhaul
             float preferredTextWidth = Mathf.Max(220f, 400f - iconSize - 12f);
             if (view.TextLayout != null)
             {
-                if (!Mathf.Approximately(view.TextLayout.preferredWidth, preferredTextWidth))
+                // For right alignment the measured width set below is kept.
+                if (!IsRightAligned() && !Mathf.Approximately(view.TextLayout.preferredWidth, preferredTextWidth))
                 {
                     view.TextLayout.preferredWidth = preferredTextWidth;
                 }

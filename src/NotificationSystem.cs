@@ -1200,7 +1200,8 @@ namespace WiresNotificationOverhaul
             float maxTextWidth = Mathf.Max(220f, 400f - iconSize - 12f);
             if (view.TextLayout != null)
             {
-                if (!Mathf.Approximately(view.TextLayout.preferredWidth, maxTextWidth))
+                // For right alignment the measured width set below is kept.
+                if (!IsRightAligned() && !Mathf.Approximately(view.TextLayout.preferredWidth, maxTextWidth))
                 {
                     view.TextLayout.preferredWidth = maxTextWidth;
                 }
