@@ -318,11 +318,11 @@ namespace WiresNotificationOverhaul
         private static string SkillLevelText(Kind kind, string original, string localized, bool compact, string fortifiedBlue)
         {
             string text = localized ?? "";
-            Match macro = LevelAtEnd.Match(text);
-            if (!macro.Success) macro = LevelAtEnd.Match(original ?? "");
-            if (!macro.Success) return text;
+            Match level = LevelAtEnd.Match(text);
+            if (!level.Success) level = LevelAtEnd.Match(original ?? "");
+            if (!level.Success) return text;
             string color = kind == Kind.FortifiedLevel ? fortifiedBlue : "#E7C745";
-            string colored = "<color=" + color + ">" + macro.Groups[1].Value + "</color>";
+            string colored = "<color=" + color + ">" + level.Groups[1].Value + "</color>";
             if (compact) return "LVL. " + colored;
             Match inText = LevelAtEnd.Match(text);
             // Here the number came only from the raw text, so it is appended after the localized
