@@ -287,15 +287,15 @@ namespace WiresNotificationOverhaul
             // oldest entries.
             if (kind == CompactFormat.Kind.FortifiedLevel)
             {
-                List<string> unlockLog = hud.GetLog();
-                if (unlockLog != null)
+                List<string> log = hud.GetLog();
+                if (log != null)
                 {
-                    unlockLog.Add(CompactFormat.Text(
+                    log.Add(CompactFormat.Text(
                         CompactFormat.Kind.FortifiedLevel, text, localizedText, amount,
                         false, SelectionBlue(), true));
-                    while (unlockLog.Count > hud.m_maxLogMessages)
+                    while (log.Count > hud.m_maxLogMessages)
                     {
-                        unlockLog.RemoveAt(0);
+                        log.RemoveAt(0);
                     }
                 }
             }
