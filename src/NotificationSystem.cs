@@ -1330,7 +1330,7 @@ namespace WiresNotificationOverhaul
                     float preferredWidth = view.Text.GetPreferredValues(textKey).x;
                     if (view.TextLayout != null)
                     {
-                        view.TextLayout.preferredWidth = Mathf.Clamp(preferredWidth + 4f, 24f, Mathf.Max(220f, 400f - iconSize - 12f));
+                        view.TextLayout.preferredWidth = Mathf.Clamp(preferredWidth + 4f, 24f, maxTextWidth);
                     }
                 }
             }
@@ -1342,7 +1342,7 @@ namespace WiresNotificationOverhaul
                 view.LastMeasuredIconSize = -1f;
                 if (view.TextLayout != null)
                 {
-                    view.TextLayout.preferredWidth = Mathf.Max(220f, 400f - iconSize - 12f);
+                    view.TextLayout.preferredWidth = maxTextWidth;
                 }
             }
         }
