@@ -953,8 +953,7 @@ namespace WiresNotificationOverhaul
                     : 1f;
             // At the bottom-right the newest notice is laid out first, so it sits nearest the
             // screen edge.
-            bool stackBottomFirst = WiresNotificationOverhaulPlugin.Placement.Value ==
-                WiresNotificationOverhaulPlugin.PositionPreset.BottomRight;
+            bool stackBottomFirst = placement == WiresNotificationOverhaulPlugin.PositionPreset.BottomRight;
 
             for (LinkedListNode<Notice> node =
                      stackBottomFirst ? ActiveNotifications.Last : ActiveNotifications.First;
@@ -1081,7 +1080,7 @@ namespace WiresNotificationOverhaul
             else if (notice.StackElapsed < 1f)
             {
                 notice.StackElapsed = Math.Min(1f, notice.StackElapsed + dt);
-                float inverse = 1f - notice.StackElapsed / 1f;
+                float inverse = 1f - notice.StackElapsed;
                 notice.StackOffset = notice.StackStart * inverse * inverse * inverse;
             }
             return notice.StackOffset;
