@@ -1660,12 +1660,12 @@ namespace WiresNotificationOverhaul
 
             WiresNotificationOverhaulPlugin.PositionPreset selectedPreset =
                 WiresNotificationOverhaulPlugin.Placement.Value;
-            bool messageWrapper = selectedPreset == WiresNotificationOverhaulPlugin.PositionPreset.Default;
+            bool staysUnderMessageHud = selectedPreset == WiresNotificationOverhaulPlugin.PositionPreset.Default;
             Transform targetParent = _hud != null ? _hud.transform : rect.parent;
 
             // The default preset stays under the message HUD; the other
             // presets attach to the root canvas.
-            if (!messageWrapper && _hud != null && _hud.m_messageText != null &&
+            if (!staysUnderMessageHud && _hud != null && _hud.m_messageText != null &&
                 _hud.m_messageText.canvas != null && _hud.m_messageText.canvas.rootCanvas != null)
             {
                 targetParent = _hud.m_messageText.canvas.rootCanvas.transform;
