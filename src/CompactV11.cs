@@ -128,7 +128,7 @@ namespace WiresNotificationOverhaul
                 if (!match.Success) continue;
                 // Result expands $1 and $2 from this match's groups; a group that took no part in
                 // the match expands to an empty string.
-                compact = match.Result(Rules[i].Replacement);
+                compact = match.Result(rule.Replacement);
                 // The companion rule leaves this ending when no level was given, e.g. "Your pet
                 // Wolf leveled up" gives "Wolf level " and then "Wolf".
                 if (compact.EndsWith("level ", System.StringComparison.Ordinal))
