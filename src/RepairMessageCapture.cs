@@ -1,7 +1,6 @@
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using Humanoid = global::Humanoid;
 using UnityEngine;
 
 namespace WiresNotificationOverhaul
@@ -39,7 +38,7 @@ namespace WiresNotificationOverhaul
         {
             icon = null;
             if (type != MessageHud.MessageType.Center || string.IsNullOrEmpty(message) || _before == null ||
-                global::Localization.instance == null)
+                Localization.instance == null)
             {
                 return false;
             }
