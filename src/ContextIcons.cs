@@ -9,20 +9,20 @@ namespace WiresNotificationOverhaul
             if (provided != null)
                 return provided;
 
-            var r = raw ?? "";
+            var rawText = raw ?? "";
             var title = compact ?? localized ?? "";
-            if (r == "$msg_stationneedroof" || r == "$msg_stationtooexposed" || r == "$msg_needfire" ||
+            if (rawText == "$msg_stationneedroof" || rawText == "$msg_stationtooexposed" || rawText == "$msg_needfire" ||
                 string.Equals(title, "Requires roof", System.StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(title, "Requires shelter", System.StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(title, "Requires nearby fire", System.StringComparison.OrdinalIgnoreCase))
                 return ContextIconCapture.CurrentStationIcon;
 
             Sprite fish;
-            if (ContextIconCapture.TryTakeFishIcon(r, localized, out fish))
+            if (ContextIconCapture.TryTakeFishIcon(rawText, localized, out fish))
                 return fish;
 
-            if (r.IndexOf("$se_rested_start", System.StringComparison.Ordinal) >= 0 ||
-                r.IndexOf("$se_resting", System.StringComparison.Ordinal) >= 0 ||
+            if (rawText.IndexOf("$se_rested_start", System.StringComparison.Ordinal) >= 0 ||
+                rawText.IndexOf("$se_resting", System.StringComparison.Ordinal) >= 0 ||
                 title.StartsWith("Rested", System.StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(title, "Resting", System.StringComparison.OrdinalIgnoreCase))
                 return RestingIcon();
